@@ -1,0 +1,17 @@
+using Com.Evritra.Fox.Common;
+using Com.Evritra.Fox.Listener;
+using Com.Evritra.Fox.Service;
+using Com.Evritra.Fox.Network;
+
+namespace Com.Evritra.Fox.Feature
+{
+    interface FoxEventHub
+    {
+        void fireLocalEvent(int featureId, int type, object parameter);
+        /// <summary>
+        /// Peers are addressed by their Bluetooth MAC string, the same key getDevice takes.
+        /// </summary>
+        int postMessage(string peerBtMac, int featureId, int type, byte[] content);
+        FoxDeviceImpl getDevice(string btMac);    
+    }
+}

@@ -1,0 +1,29 @@
+using System;
+using Com.Evritra.Fox.Service;
+
+namespace Com.Evritra.Fox.Sdk
+{
+    public interface FoxDevice
+    {
+        String getMacAddress();
+        Boolean isSupportHotspot();
+        Boolean isCellularOpen();
+        String getHotspotName();
+        Boolean isConnected();
+
+        void addListener(FoxDeviceListener listener);
+        void removeListener(FoxDeviceListener listener);
+        /// <summary>
+        /// Returns an int status code.
+        /// </summary>
+        int postMessage(int type, Byte[] message);
+
+        /// <summary>
+        /// These events carry the same arguments, in the same order, as FoxDeviceListener's three
+        /// callbacks.
+        /// </summary>
+        event Action<FoxDevice, int> StateChangedHandler;
+        event Action<FoxDevice, int, Byte[]> MessageHandler;
+        event Action<FoxDevice, int, object> DeviceEventHandler;
+    }
+}
