@@ -5,6 +5,12 @@ namespace Com.Evritra.Fox.Sdk
 {
     public interface FoxDevice
     {
+        /// <summary>
+        /// The state codes onStateChanged carries; any nonzero value counts as connected.
+        /// </summary>
+        const int STATUS_DISCONNECTED = 0;
+        const int STATUS_CONNECTED = 1;
+
         String getMacAddress();
         Boolean isSupportHotspot();
         Boolean isCellularOpen();

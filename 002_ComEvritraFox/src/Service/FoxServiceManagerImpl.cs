@@ -100,6 +100,7 @@ namespace Com.Evritra.Fox.Service
 
             //add service's feature here
             FoxFeature fea = new HandoffFeature();
+            _id2FeatureEnable.TryAdd(fea.getId(), fea);
             fea = new HotspotFeature();
             // Keyed by the feature's own id, which postCommand, queryState and incoming messages
             // use to find it.
