@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -49,6 +50,17 @@ namespace FoxServiceSdk.Tests
                 Thread.Sleep(100);
             }
             return true;
+        }
+
+        /// <summary>
+        /// Starts a phone stand-in and the service, creates the phone's device and waits for the link.
+        /// </summary>
+        public static FoxDevice Connect(PhoneProcess phone, Recorder deviceEvents)
+        {
+            FoxDevice device = Started().createDevice(phone.Address);
+            device.addListener(deviceEvents);
+            Assert.True(WaitUntil(device.isConnected, 20), "the phone did not connect");
+            return device;
         }
     }
 
@@ -113,6 +125,60 @@ namespace FoxServiceSdk.Tests
             lock (_events)
             {
                 _events.Add(Tuple.Create(source, type, parameter));
+            }
+        }
+    }
+
+    /// <summary>
+    /// The phone stand-in (Phone.exe) in its own process, with the lines it prints.
+    /// </summary>
+    internal class PhoneProcess : IDisposable
+    {
+        private readonly Process _process;
+        private readonly List<string> _lines = new List<string>();
+
+        public PhoneProcess(string address, string ssid, string key, params string[] options)
+        {
+            Address = address;
+            string phone = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Phone.exe");
+            ProcessStartInfo info = new ProcessStartInfo("mono", string.Format("\"{0}\" {1} {2} \"{3}\" {4}", phone, address, ssid, key, string.Join(" ", options)))
+            {
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true
+            };
+            info.EnvironmentVariables["STUBS_STATE_DIR"] = Fox.StateDir;
+            _process = Process.Start(info);
+            _process.OutputDataReceived += (sender, e) =>
+            {
+                lock (_lines)
+                {
+                    _lines.Add(e.Data ?? "");
+                }
+            };
+            _process.BeginOutputReadLine();
+            Assert.True(WaitForLine("listening", 20), "the phone stand-in did not start");
+        }
+
+        public string Address { get; private set; }
+
+        public bool WaitForLine(string text, int seconds)
+        {
+            return Fox.WaitUntil(() => { lock (_lines) { return _lines.Any(l => l.Contains(text)); } }, seconds);
+        }
+
+        public void Type(string line)
+        {
+            _process.StandardInput.WriteLine(line);
+            _process.StandardInput.Flush();
+        }
+
+        public void Dispose()
+        {
+            if (!_process.HasExited)
+            {
+                _process.Kill();
+                _process.WaitForExit();
             }
         }
     }
