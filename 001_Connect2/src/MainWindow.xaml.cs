@@ -1,11 +1,9 @@
-using Connect2.Business;
-using Connect2.Help;
 using Connect2.Model;
 using Connect2.Resource;
 using Connect2.View.Dialogs;
 using Connect2.View.Pages;
 using ConnectTo.Foundation.Core;
-using FoxServiceSdk.Server;
+using Com.Evritra.Fox.Network;
 using GalaSoft.MvvmLight.Command;
 using GalaSoft.MvvmLight.Messaging;
 using GalaSoft.MvvmLight.Threading;

@@ -1,0 +1,8 @@
+using System.Windows.Controls;
+
+namespace Connect2.View.Pages
+{
+    public class HotspotPage : Page
+    {
+    }
+}
