@@ -15,6 +15,17 @@ namespace FoxServiceSdk.Tests
             return Fox.Manager.queryState(FeatureId.HOTSPOT, FoxType.HOTSPOT_QUERY_STATE);
         }
 
+        /// <summary>
+        /// Links the phone and asks for its hotspot; returns the event mark taken before asking.
+        /// </summary>
+        private static int AskForHotspot(PhoneProcess phone)
+        {
+            Fox.Connect(phone, new Recorder());
+            int mark = Fox.Events.Mark();
+            Fox.Manager.postCommand(FeatureId.HOTSPOT, FoxType.HOTSPOT_COMM_CONNECT, phone.Address);
+            return mark;
+        }
+
         [Fact]
         public void ConnectJoinsThePhonesHotspotReportsMobileDataPastTheThresholdAndDisconnects()
         {
@@ -62,9 +73,7 @@ namespace FoxServiceSdk.Tests
         {
             using (PhoneProcess phone = new PhoneProcess("AA:BB:CC:DD:EE:03", "HotspotRefused", "secret03", "--refuse"))
             {
-                Fox.Connect(phone, new Recorder());
-                int mark = Fox.Events.Mark();
-                Fox.Manager.postCommand(FeatureId.HOTSPOT, FoxType.HOTSPOT_COMM_CONNECT, phone.Address);
+                int mark = AskForHotspot(phone);
                 Fox.Events.WaitFor(mark, FeatureId.HOTSPOT, FoxEvent.HOTSPOT_EVENT_REQUEST_FAILURE, 10);
                 Assert.Equal(FoxEvent.HOTSPOT_EVENT_REQUEST_FAILURE, State());
                 Assert.Empty(Fox.Events.Since(mark, FeatureId.HOTSPOT, FoxEvent.HOTSPOT_EVENT_SCANNING));
@@ -77,9 +86,7 @@ namespace FoxServiceSdk.Tests
         {
             using (PhoneProcess phone = new PhoneProcess("AA:BB:CC:DD:EE:04", "HotspotOpen", ""))
             {
-                Fox.Connect(phone, new Recorder());
-                int mark = Fox.Events.Mark();
-                Fox.Manager.postCommand(FeatureId.HOTSPOT, FoxType.HOTSPOT_COMM_CONNECT, phone.Address);
+                int mark = AskForHotspot(phone);
                 Fox.Events.WaitFor(mark, FeatureId.HOTSPOT, FoxEvent.HOTSPOT_EVENT_OPEN_ENCRYPT, 20);
                 Fox.Events.WaitFor(mark, FeatureId.HOTSPOT, FoxEvent.HOTSPOT_EVENT_CONNECTED, 20);
                 Fox.Manager.postCommand(FeatureId.HOTSPOT, FoxType.HOTSPOT_COMM_DISCONNECT);
@@ -93,9 +100,7 @@ namespace FoxServiceSdk.Tests
         {
             using (PhoneProcess phone = new PhoneProcess("AA:BB:CC:DD:EE:05", "HotspotWrongKey", "secret05", "--wrong-key"))
             {
-                Fox.Connect(phone, new Recorder());
-                int mark = Fox.Events.Mark();
-                Fox.Manager.postCommand(FeatureId.HOTSPOT, FoxType.HOTSPOT_COMM_CONNECT, phone.Address);
+                int mark = AskForHotspot(phone);
                 Fox.Events.WaitFor(mark, FeatureId.HOTSPOT, FoxEvent.HOTSPOT_EVENT_CONNECTING, 20);
                 Fox.Events.WaitFor(mark, FeatureId.HOTSPOT, FoxEvent.HOTSPOT_EVENT_CONNECTFAILED, 80);
                 Assert.Empty(Fox.Events.Since(mark, FeatureId.HOTSPOT, FoxEvent.HOTSPOT_EVENT_CONNECTED));
