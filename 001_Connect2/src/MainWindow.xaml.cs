@@ -68,6 +68,7 @@ namespace Connect2
         // 关闭
         protected override void OnClosed(EventArgs e)
         {
+            base.OnClosed(e);
         }
 
         /// <summary>
@@ -387,7 +388,11 @@ namespace Connect2
             // 关闭后台进程
             backgroundWorker.CancelAsync();
 
-            Semaphore.OpenExisting("WMActiviteSemaphore").Close();
+            // Wakes the listener thread so that it sees the cancellation and ends.
+            using (Semaphore activateSemaphore = Semaphore.OpenExisting("WMActiviteSemaphore"))
+            {
+                activateSemaphore.Release();
+            }
 
             // 设置需要关闭的标志
             bNeedClose = true;
@@ -412,18 +417,24 @@ namespace Connect2
             // 启动后台进程
             backgroundWorker = new BackgroundWorker();
             // Cancellation is checked only between waits. A worker blocked in WaitOne stays
-            // blocked until the semaphore is signalled.
+            // blocked until the semaphore is signalled, which Quit does.
             backgroundWorker.WorkerSupportsCancellation = true;
             backgroundWorker.DoWork += (sender1, args) =>
             {
                 BackgroundWorker worker = sender1 as BackgroundWorker;
                 // Each signal on the named semaphore brings this window back. OpenExisting throws
                 // if no semaphore with that name exists, so it must be created before the window
-                // loads.
+                // loads. The handle is opened once and closed when the worker ends.
+                Semaphore activateSemaphore = Semaphore.OpenExisting("WMActiviteSemaphore");
                 while (worker != null && !worker.CancellationPending)
                 {
                     // 监听信号
-                    Semaphore.OpenExisting("WMActiviteSemaphore").WaitOne();
+                    activateSemaphore.WaitOne();
+                    // Quit signals the semaphore after cancelling; the window is not brought back.
+                    if (worker.CancellationPending)
+                    {
+                        break;
+                    }
                     // 线程同步拉起窗口
                     DispatcherHelper.CheckBeginInvokeOnUI(new Action(() =>
                     {
@@ -441,6 +452,7 @@ namespace Connect2
                         }
                     }));
                 }
+                activateSemaphore.Close();
             };
             backgroundWorker.RunWorkerAsync();
         }

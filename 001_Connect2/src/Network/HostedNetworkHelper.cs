@@ -42,12 +42,12 @@ namespace Connect2.Network
         private static void InitializeClient()
         {
             // A faulted WCF channel cannot be reused. The old proxy is aborted and a fresh one
-            // takes its place.
+            // takes its place, keeping its IsEnabled.
             if (proxy != null)
             {
                 proxy.Abort();
             }
-            proxy = new HostedNetworkProxy(Binding, Address);
+            proxy = new HostedNetworkProxy(Binding, Address) { IsEnabled = proxy != null && proxy.IsEnabled };
             proxy.InnerChannel.Faulted += (sender, args) =>
             {
                 InitializeClient();
@@ -59,8 +59,13 @@ namespace Connect2.Network
         #region 属性
         /// <summary>
         /// 热点服务是否可用
+        /// The proxy's IsEnabled; NetworkManager.StartServiceSync sets it.
         /// </summary>
-        public static bool IsHostedNetworkAvailable { get; set; }
+        public static bool IsHostedNetworkAvailable
+        {
+            get { return ServiceProxy.IsEnabled; }
+            set { ServiceProxy.IsEnabled = value; }
+        }
 
         public static string HostedNetworkSSID
         {
@@ -86,8 +91,7 @@ namespace Connect2.Network
         /// </summary>
         public static void StartHostedNetwork()
         {
-            ServiceProxy.StartHostedNetwork();
-            IsHostedNetworkStarted = true;
+            IsHostedNetworkStarted = ServiceProxy.StartHostedNetwork();
         }
 
         /// <summary>
@@ -146,7 +150,7 @@ namespace Connect2.Network
         }
 
         /// <summary>
-        /// Defaults to false, including on a proxy freshly created after a fault. While false,
+        /// Defaults to false; a proxy created after a fault takes the old one's value. While false,
         /// every call is a no-op that returns the default.
         /// </summary>
         public bool IsEnabled { get; set; }

@@ -17,8 +17,8 @@ using ManagedWiFi.Wlan;
 namespace Connect2.Network
 {
     /// <summary>
-    /// Singleton that keeps its own static proxy, separate from HostedNetworkHelper's. IsEnabled
-    /// set here does not reach that one.
+    /// Singleton that keeps its own static proxy, separate from HostedNetworkHelper's. StartServiceSync
+    /// sets IsEnabled on both.
     /// </summary>
     public class NetworkManager : IDisposable
     {
@@ -44,23 +44,26 @@ namespace Connect2.Network
 
         static bool hotspotServiceStarted = false;
 
+        const uint ERROR_TIMEOUT = 1460;
+
         static readonly object L = new object();
         /// <summary>
         /// Start the service synchronously.
         /// </summary>
+        /// <param name="maxWaitTime">How long to wait for the service to run, in seconds.</param>
         /// <returns>True if started successfully.</returns>
-        static unsafe bool StartServiceSync()
+        static unsafe bool StartServiceSync(double maxWaitTime)
         {
-            // If the service is not installed, the proxy is disabled, so every later hotspot call
-            // becomes a no-op.
+            // If the service is not installed, the proxies are disabled, so every later hotspot
+            // call becomes a no-op.
             if (!ServiceController.GetServices().Any(s => s.ServiceName.Equals(Shareit.Foundation.Network.HotspotConsts.HOTSPOT_SERVICE_NAME, StringComparison.OrdinalIgnoreCase)))
             {
-                ServiceProxy.IsEnabled = false;
+                ServiceProxy.IsEnabled = HostedNetworkHelper.IsHostedNetworkAvailable = false;
                 ConnectTo.Foundation.Business.Env.Instance.Logger.Warn("Not installed service");
                 return false;
             }
 
-            ServiceProxy.IsEnabled = true;
+            ServiceProxy.IsEnabled = HostedNetworkHelper.IsHostedNetworkAvailable = true;
 
             long eventRegistrationHandle = 0;
             // Start is requested by writing an empty event under ServiceStartGuid, not through
@@ -72,17 +75,27 @@ namespace Connect2.Network
                 win32Error = NativeMethods.EventWrite(eventRegistrationHandle, ref eventDescriptor, 0, null);
                 using (ServiceController controller = new ServiceController(HotspotConsts.HOTSPOT_SERVICE_NAME))
                 {
-                    // WaitForStatus has no timeout and blocks until the service is Running. That
-                    // is why StartHostedNetwork calls this from a thread-pool thread.
-                    controller.WaitForStatus(ServiceControllerStatus.Running);
+                    try
+                    {
+                        // Waits only when the start event was written, and at most maxWaitTime
+                        // seconds. StartHostedNetwork calls this from a thread-pool thread.
+                        if (win32Error == 0)
+                        {
+                            controller.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(maxWaitTime));
+                            // Only set on this path; StopHostedNetwork checks it before touching the service.
+                            hotspotServiceStarted = true;
+                        }
+                    }
+                    catch (System.ServiceProcess.TimeoutException)
+                    {
+                        win32Error = ERROR_TIMEOUT;
+                    }
                 }
-                // Only set on this path; StopHostedNetwork checks it before touching the service.
-                hotspotServiceStarted = true;
             }
             // Runs even when registration failed, in which case the handle is still 0.
             NativeMethods.EventUnregister(eventRegistrationHandle);
 
-            // True only when both registration and the event write returned 0.
+            // True only when registration and the event write returned 0 and the service ran in time.
             return win32Error == 0;
         }
         /// <summary>
@@ -94,7 +107,8 @@ namespace Connect2.Network
             {
                 hostedNetworkProxy.Abort();
             }
-            hostedNetworkProxy = new HostedNetworkProxy(Binding, Address);
+            // The replacement keeps the faulted proxy's IsEnabled.
+            hostedNetworkProxy = new HostedNetworkProxy(Binding, Address) { IsEnabled = hostedNetworkProxy != null && hostedNetworkProxy.IsEnabled };
             hostedNetworkProxy.InnerChannel.Faulted += (sender, args) =>
             {
                 InitializeClient();
@@ -205,7 +219,7 @@ namespace Connect2.Network
             // and their result is discarded.
             ThreadPool.QueueUserWorkItem(status =>
             {
-                StartServiceSync();
+                StartServiceSync(maxWaitTime);
                 StartHotspot(ssid, pwd);
             });
         }
@@ -233,6 +247,10 @@ namespace Connect2.Network
             // Writes HostedNetworkHelper's static flag, so both classes report the same started
             // state.
             HostedNetworkHelper.IsHostedNetworkStarted = result;
+            if (result)
+            {
+                this.HostedNetworkName = ssid;
+            }
             return result;
         }
 
@@ -249,6 +267,7 @@ namespace Connect2.Network
             {
                 ServiceProxy.StopHostedNetwork();
                 this.HostedNetworkName = null;
+                HostedNetworkHelper.IsHostedNetworkStarted = false;
             }
         }
 
