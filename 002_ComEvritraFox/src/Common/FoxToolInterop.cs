@@ -298,24 +298,22 @@ namespace Com.Evritra.Fox.Common
 
         /// <summary>
         /// On Windows 10 the helper assembly is used whatever the bitness; otherwise the native
-        /// library is used. The outcome of either call is dropped, and the method always returns 0.
+        /// library is used. Returns the native result, 0 on success; a failed helper call gives -1.
         /// </summary>
         public static int SetBluetoothRadioState(bool bState)
         {
             if (IsWin10)
             {
-                SetBluetoothState4Win10(bState);
+                return SetBluetoothState4Win10(bState) ? 0 : -1;
             }
             else if (IsX86)
             {
-                SetBluetoothState32(bState);
+                return SetBluetoothState32(bState);
             }
             else
             {
-                SetBluetoothState64(bState);
+                return SetBluetoothState64(bState);
             }
-
-            return 0;
         }
 
         public static void LogFromFoxTool(string log)

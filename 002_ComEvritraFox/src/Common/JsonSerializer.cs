@@ -12,15 +12,16 @@ namespace Com.Evritra.Fox.Common
 	    /// default(T), so callers must check the result instead of catching.
 	    /// </summary>
 	    public static T DeserializeObject<T>(byte[] jsonContent) {
+                string str = null;
 	        try {
 	            JavaScriptSerializer serializer = new JavaScriptSerializer();
-                string str = System.Text.Encoding.UTF8.GetString(jsonContent);
+                str = System.Text.Encoding.UTF8.GetString(jsonContent);
                 if (str != null)
                 {
                     return serializer.Deserialize<T>(str);
                 }
 	        } catch (Exception e) {
-                Logger.Instance.Error("JsonSerializer", e, "DeserializeObject str:{0} ,error", jsonContent);
+                Logger.Instance.Error("JsonSerializer", e, "DeserializeObject str:{0} ,error", str);
 	        }
 	        return default(T);
 	    }

@@ -106,10 +106,11 @@ namespace Com.Evritra.Fox.Common
                 {
                     logLevel = LogLevel.INFO;
                 }
+                regKey.Close();
             }
 
             SetRepositoryThreshold(hierarchy, logLevel);
-            BasicConfigurator.Configure(hierarchy, rollingFileAppender);
+            BasicConfigurator.Configure(hierarchy, rollingFileAppender, debugApp);
             _log = LogManager.GetLogger(logRepository, "Logger");
             _loggerRepository = hierarchy;
 

@@ -91,7 +91,7 @@ namespace Com.Evritra.Fox.Service
         #region singleton
         /// <summary>
         /// Runs once, from Instance under _lockObject. The log config is loaded before anything
-        /// else logs. The feature added here starts enabled and leaves that map only through
+        /// else logs. The features added here start enabled and leave that map only through
         /// enableFeature(id, false) or a failed start.
         /// </summary>
         private FoxServiceManagerImpl()
@@ -691,8 +691,14 @@ namespace Com.Evritra.Fox.Service
             // event for that call.
             try
             {
-                // Iterates a copy, so a listener may add or remove listeners inside its callback.
-                foreach (FoxServiceListener listener in this._listeners.ToArray())
+                // Iterates a copy, taken under the list's lock, so a listener may add or remove
+                // listeners inside its callback.
+                FoxServiceListener[] listeners;
+                lock (_listeners)
+                {
+                    listeners = this._listeners.ToArray();
+                }
+                foreach (FoxServiceListener listener in listeners)
                 {
                     listener.onFoxServiceEvent(featureId, type, parameter);
                 }

@@ -134,8 +134,10 @@ namespace Com.Evritra.Fox.Feature.Handoff
 
         private void _httpServer_onUrlChangedEvent(string url, int cmd)
         {
-            // Null after stop(). Drops the URL instead of posting it.
-            if (null != _foxEventHub)
+            // Null after stop(). Drops the URL instead of posting it. Read once, since stop() may
+            // clear the field meanwhile.
+            FoxEventHub foxEventHub = _foxEventHub;
+            if (null != foxEventHub)
             {
                 Logger.Instance.Info(LogTag, "_httpServer_onUrlChangedEvent enter and url:{0},cmd:{1}", url, cmd);                
 
@@ -147,7 +149,7 @@ namespace Com.Evritra.Fox.Feature.Handoff
 
                 byte[] content = JsonSerializer.SerializeObject(webUrlInfo);
 
-                _foxEventHub.postMessage(null, FoxCode.Feature.HANDOFF, FoxCode.HandoffMessage.MSG_PUSH_HAND_OFF_URL, content);
+                foxEventHub.postMessage(null, FoxCode.Feature.HANDOFF, FoxCode.HandoffMessage.MSG_PUSH_HAND_OFF_URL, content);
             }
             else
             {

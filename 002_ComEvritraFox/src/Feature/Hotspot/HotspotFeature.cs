@@ -96,7 +96,10 @@ namespace Com.Evritra.Fox.Feature.Hotspot
                             foxDevice.setSupportHotspot(phoneHotspotInfo.isSupportHotspot);
                             foxDevice.setCellularOpen(phoneHotspotInfo.isCellularOpen);
                             foxDevice.setHotspotName(phoneHotspotInfo.hotspotName);
-                            this.OnMobileDataChanged(foxDevice.getMacAddress(), phoneHotspotInfo.flow);
+                            lock (_syncObj)
+                            {
+                                this.OnMobileDataChanged(foxDevice.getMacAddress(), phoneHotspotInfo.flow);
+                            }
                         }
                         else
                         {
@@ -200,12 +203,12 @@ namespace Com.Evritra.Fox.Feature.Hotspot
                             if (_foxEventHub.getDevice(btAddress) != null)
                             {
                                 _lastTargetBtMac = btAddress;
-                                // Also makes the first flow report after this request the new base
-                                // for the usage total.
-                                _lastMobileFlow = -1;  //重置
 
                                 lock (_syncObj)
                                 {
+                                    // Also makes the first flow report after this request the new base
+                                    // for the usage total.
+                                    _lastMobileFlow = -1;  //重置
                                     ConnectHotspot(btAddress);
                                 }
                             }
@@ -571,7 +574,7 @@ namespace Com.Evritra.Fox.Feature.Hotspot
         /// <summary>
         /// Example with threshold 5: the first report of 100 sets the base. A report of 103 fires
         /// nothing. 105 fires 5 and moves the last value to 105. 112 fires 12. A falling value
-        /// never fires.
+        /// never fires. Caller holds _syncObj.
         /// </summary>
         private void OnMobileDataChanged(string btMacAddress, int flow)
         {
