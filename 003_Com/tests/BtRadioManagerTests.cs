@@ -34,7 +34,24 @@ namespace Win7BluetoothSwitcher.Tests
         {
             Radio(RadioKind.Bluetooth).SetStateAsync(RadioState.Off).Wait();
             Assert.True(new BtRadioManager().BluetoothEnableRadio(true));
-            Assert.True(WaitFor(RadioState.On));
+            Assert.Equal(RadioState.On, Radio(RadioKind.Bluetooth).State);
+        }
+
+        [Fact]
+        public void ARadioThatCannotBeSwitchedGivesFalse()
+        {
+            // The radio's state cannot be written: SetStateAsync throws.
+            string statePath = Path.Combine(Environment.GetEnvironmentVariable("STUBS_STATE_DIR"), "radios", "Bluetooth");
+            File.Delete(statePath);
+            Directory.CreateDirectory(statePath);
+            try
+            {
+                Assert.False(new BtRadioManager().BluetoothEnableRadio(false));
+            }
+            finally
+            {
+                Directory.Delete(statePath);
+            }
         }
 
         [Fact]

@@ -9,8 +9,8 @@ namespace Win7BluetoothSwitcher
         {
             BtRadioManager radioManager = new BtRadioManager();
             radioManager.BluetoothEnableRadio(true);
-            // SetBTState is async void and returns at its first await, so this sleep is all that
-            // keeps the process alive while the radios change state.
+            // The radios are switched when BluetoothEnableRadio returns; the process then waits ten
+            // seconds before it exits.
             System.Threading.Thread.Sleep(10000);
         }
     }

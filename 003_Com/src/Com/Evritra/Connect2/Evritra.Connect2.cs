@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using Windows.Devices.Radios;
 
 namespace Com.Evritra.Connect2
@@ -6,12 +7,16 @@ namespace Com.Evritra.Connect2
     public class BtRadioManager
     {
 
-        private async void SetBTState(bool isEnable)
+        /// <summary>
+        /// False when access to the radios is denied or a Bluetooth radio refuses the new state.
+        /// </summary>
+        private async Task<bool> SetBTState(bool isEnable)
         {
-            // The access result is not checked, so radios are still enumerated when access is
-            // denied.
             var result = await Radio.RequestAccessAsync();
+            if (result != RadioAccessStatus.Allowed)
+                return false;
             var radios = await Radio.GetRadiosAsync();
+            var switched = true;
             foreach (var radio in radios)
             {
 
@@ -19,32 +24,33 @@ namespace Com.Evritra.Connect2
                 {
                     if (isEnable)
                     {
-                        if (radio.State != RadioState.On)
-                            await radio.SetStateAsync(RadioState.On);
+                        if (radio.State != RadioState.On && await radio.SetStateAsync(RadioState.On) != RadioAccessStatus.Allowed)
+                            switched = false;
 
                     }
                     else
                     {
-                        if (radio.State != RadioState.Off)
-                            await radio.SetStateAsync(RadioState.Off);
+                        if (radio.State != RadioState.Off && await radio.SetStateAsync(RadioState.Off) != RadioAccessStatus.Allowed)
+                            switched = false;
                     }
                 }
             }
+            return switched;
         }
         public bool BluetoothEnableRadio(bool isEnable)
         {
             try
             {
-                // Exceptions thrown after the first await escape this try, and the method returns
-                // true regardless.
-                SetBTState(isEnable);
+                // Waits for the switch on a pool thread, so the awaits do not need the caller's
+                // context; a failure anywhere in it gives false.
+                return Task.Run(() => SetBTState(isEnable)).Result;
 
             }
             catch (Exception)
             {
             }
 
-            return true;
+            return false;
         }
 
 
