@@ -58,39 +58,35 @@ namespace Com.Evritra.Fox.Service
 
 		public int postMessage(int type, byte[] message)
 		{
-			Logger.Instance.Info(FoxDeviceImpl.TAG, "postMessage", "type = {0}, Len = {1}", new object[]
-			{
-				type,
-				(message == null) ? 0 : message.Length
-			});
+			Logger.Instance.Info(FoxDeviceImpl.TAG, "postMessage", "type = {0}, Len = {1}", type, (message == null) ? 0 : message.Length);
 			if (!this.isConnected())
 			{
-				Logger.Instance.Info(FoxDeviceImpl.TAG, "postMessage", "Device not connected", new object[0]);
-				// Status 2 means not connected; the hub is never called in that case.
-				return 2;
+				Logger.Instance.Info(FoxDeviceImpl.TAG, "postMessage", "Device not connected");
+				// The hub is never called in that case.
+				return FoxEventHub.ERROR_DEVICE_NOT_CONNECT;
 			}
 			return this._foxEventHub.postMessage(this._macAddress, FoxDeviceImpl.FOXDEVICE_ID, type, message);
 		}
 
 		public void addListener(FoxDeviceListener listener)
 		{
-			Logger.Instance.Debug(FoxDeviceImpl.TAG, "addListener", new object[0]);
+			Logger.Instance.Debug(FoxDeviceImpl.TAG, "addListener");
 			if (listener == null)
 			{
-				Logger.Instance.Warn(FoxDeviceImpl.TAG, "addListener", "listener is null", new object[0]);
-				throw new FoxException(3);
+				Logger.Instance.Warn(FoxDeviceImpl.TAG, "addListener", "listener is null");
+				throw new FoxException(FoxError.ERROR_INVALID_PARAMETER);
 			}
 			lock (this._listeners)
 			{
 				// A duplicate add is logged and ignored.
 				if (this._listeners.Contains(listener))
 				{
-					Logger.Instance.Warn(FoxDeviceImpl.TAG, "addListener", "listener has already existed", new object[0]);
+					Logger.Instance.Warn(FoxDeviceImpl.TAG, "addListener", "listener has already existed");
 					return;
 				}
 				else
 				{
-					Logger.Instance.Debug(FoxDeviceImpl.TAG, "addListener", "add a new listener", new object[0]);
+					Logger.Instance.Debug(FoxDeviceImpl.TAG, "addListener", "add a new listener");
 					this._listeners.Add(listener);
 				}
 			}
@@ -98,24 +94,24 @@ namespace Com.Evritra.Fox.Service
 
 		public void removeListener(FoxDeviceListener listener)
 		{
-			Logger.Instance.Debug(FoxDeviceImpl.TAG, "removeListener", new object[0]);
+			Logger.Instance.Debug(FoxDeviceImpl.TAG, "removeListener");
 			if (listener == null)
 			{
-				Logger.Instance.Warn(FoxDeviceImpl.TAG, "removeListener", "listener is null", new object[0]);
-				throw new FoxException(3);
+				Logger.Instance.Warn(FoxDeviceImpl.TAG, "removeListener", "listener is null");
+				throw new FoxException(FoxError.ERROR_INVALID_PARAMETER);
 			}
 			lock (this._listeners)
 			{
 				// Removing a listener that was never added throws, unlike a duplicate add.
 				if (this._listeners.Contains(listener))
 				{
-					Logger.Instance.Debug(FoxDeviceImpl.TAG, "removeListener", "remove a listener", new object[0]);
+					Logger.Instance.Debug(FoxDeviceImpl.TAG, "removeListener", "remove a listener");
 					this._listeners.Remove(listener);
 				}
 				else
 				{
-					Logger.Instance.Warn(FoxDeviceImpl.TAG, "removeListener", "lisnener never be added.", new object[0]);
-					throw new FoxException(3);
+					Logger.Instance.Warn(FoxDeviceImpl.TAG, "removeListener", "lisnener never be added.");
+					throw new FoxException(FoxError.ERROR_INVALID_PARAMETER);
 				}
 			}
 		}
@@ -127,7 +123,7 @@ namespace Com.Evritra.Fox.Service
 
 		public void fireMessage(int type, byte[] content)
 		{
-			Logger.Instance.Debug(FoxDeviceImpl.TAG, "fireMessage", new object[0]);
+			Logger.Instance.Debug(FoxDeviceImpl.TAG, "fireMessage");
             // Registered listeners are notified before the event subscribers.
             foreach (var listener in this.copyListeners())
             {
@@ -142,16 +138,16 @@ namespace Com.Evritra.Fox.Service
 
 		public void fireState(int connected)
 		{
-			Logger.Instance.Debug(FoxDeviceImpl.TAG, "fireState", new object[0]);
+			Logger.Instance.Debug(FoxDeviceImpl.TAG, "fireState");
 			// Any nonzero value counts as connected, but listeners get the raw value.
-			bool flag = connected != 0;
+			bool nowConnected = connected != 0;
 			// Listeners hear only about real transitions; repeating the current state does
 			// nothing.
-			if (flag == this._isConnected)
+			if (nowConnected == this._isConnected)
 			{
 				return;
 			}
-			this._isConnected = flag;
+			this._isConnected = nowConnected;
 
             foreach (var listener in this.copyListeners())
             {
@@ -226,14 +222,14 @@ namespace Com.Evritra.Fox.Service
 		{
             foreach (var listener in this.copyListeners())
             {
-                // Event type 3 carries a bool that is true when hotspot is supported. Cellular
-                // uses type 4 the same way.
-                listener.onDeviceEvent(this, 3, (this._supportHotspot == 0));
+                // DEVICE_SUPPORT_HOTSPOT carries a bool that is true when hotspot is supported.
+                // DEVICE_CELLULAR_OPEN is used the same way.
+                listener.onDeviceEvent(this, FoxEvent.DEVICE_SUPPORT_HOTSPOT, (this._supportHotspot == 0));
             }
 
             if (this.DeviceEventHandler != null)
             {
-                this.DeviceEventHandler(this, 3, (this._supportHotspot == 0));
+                this.DeviceEventHandler(this, FoxEvent.DEVICE_SUPPORT_HOTSPOT, (this._supportHotspot == 0));
             }
 		}
 
@@ -241,12 +237,12 @@ namespace Com.Evritra.Fox.Service
 		{
             foreach (var listener in this.copyListeners())
             {
-                listener.onDeviceEvent(this, 4, (this._isCellularOpen == 0));
+                listener.onDeviceEvent(this, FoxEvent.DEVICE_CELLULAR_OPEN, (this._isCellularOpen == 0));
             }
 
             if (this.DeviceEventHandler != null)
             {
-                this.DeviceEventHandler(this, 4, (this._isCellularOpen == 0));
+                this.DeviceEventHandler(this, FoxEvent.DEVICE_CELLULAR_OPEN, (this._isCellularOpen == 0));
             }
 		}
 
