@@ -98,10 +98,10 @@ namespace Com.Evritra.Fox.Common
             if (regKey != null)
             {
                 // The value is named after the repository and must be a DWORD, because the cast
-                // unboxes it as an int; a string value throws. A missing value yields 10. NOUSE
+                // unboxes it as an int; a string value throws. A missing value yields NOUSE, which
                 // falls back to INFO. A number that matches no level reaches the default case
                 // below and turns logging off.
-                logLevel = (LogLevel)regKey.GetValue(logRepository, 10);
+                logLevel = (LogLevel)regKey.GetValue(logRepository, (int)LogLevel.NOUSE);
                 if (logLevel == LogLevel.NOUSE)
                 {
                     logLevel = LogLevel.INFO;
