@@ -40,7 +40,7 @@ namespace Com.Evritra.Fox.Feature.Handoff
                 {
                     Logger.Instance.Info(LogTag, "onMessage", "The msg:{0}", Encoding.UTF8.GetString(content));
 
-                    WebUrlInfo webUrlInfo =(WebUrlInfo) JsonSerializer.DeserializeObject<WebUrlInfo>(content);
+                    WebUrlInfo webUrlInfo = JsonSerializer.DeserializeObject<WebUrlInfo>(content);
                     if (null != webUrlInfo)
                     {
                         // Any cmd other than HANDFOFF_OPEN is treated as closing the share, and

@@ -90,7 +90,7 @@ namespace Com.Evritra.Fox.Feature.Hotspot
                         // Mirrors the phone's reported capabilities onto the device before passing
                         // the flow figure on. OnMobileDataChanged ignores the figure unless this
                         // phone is the current target and the Wi-Fi is connected.
-                        PhoneHotspotInfo phoneHotspotInfo = (PhoneHotspotInfo)JsonSerializer.DeserializeObject<PhoneHotspotInfo>(content);
+                        PhoneHotspotInfo phoneHotspotInfo = JsonSerializer.DeserializeObject<PhoneHotspotInfo>(content);
                         if (phoneHotspotInfo != null)
                         {
                             foxDevice.setSupportHotspot(phoneHotspotInfo.isSupportHotspot);
