@@ -34,13 +34,13 @@ namespace Com.Evritra.Fox.Common
         private static extern int Send32(IntPtr socketID, byte[] content, int length);
 
         [DllImport("FoxTool32.dll", EntryPoint = "SocketRecv", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Auto)]
-        private static extern int Recv32(IntPtr sockedID, byte[] buffer, int length);
+        private static extern int Recv32(IntPtr socketID, byte[] buffer, int length);
 
         [DllImport("FoxTool32.dll", EntryPoint = "ClientConnect", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Auto)]
-        private static extern int Connect32(ref IntPtr sockedID, string address, string serviceGUID);
+        private static extern int Connect32(ref IntPtr socketID, string address, string serviceGUID);
 
         [DllImport("FoxTool32.dll", EntryPoint = "SocketClose", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Auto)]
-        private static extern int CloseSocket32(ref IntPtr sockedID);
+        private static extern int CloseSocket32(ref IntPtr socketID);
 
         [DllImport("FoxTool32.dll", EntryPoint = "ServerListen", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Auto)]
         private static extern int Listen32(ref IntPtr serverEntry, string serviceGUID);
@@ -70,13 +70,13 @@ namespace Com.Evritra.Fox.Common
         private static extern int Send64(IntPtr socketID, byte[] content, int length);
 
         [DllImport("FoxTool64.dll", EntryPoint = "SocketRecv", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Auto)]
-        private static extern int Recv64(IntPtr sockedID, byte[] buffer, int length);
+        private static extern int Recv64(IntPtr socketID, byte[] buffer, int length);
 
         [DllImport("FoxTool64.dll", EntryPoint = "ClientConnect", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Auto)]
-        private static extern int Connect64(ref IntPtr sockedID, string address, string serviceGUID);
+        private static extern int Connect64(ref IntPtr socketID, string address, string serviceGUID);
 
         [DllImport("FoxTool64.dll", EntryPoint = "SocketClose", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Auto)]
-        private static extern int CloseSocket64(ref IntPtr sockedID);
+        private static extern int CloseSocket64(ref IntPtr socketID);
 
         [DllImport("FoxTool64.dll", EntryPoint = "ServerListen", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Auto)]
         private static extern int Listen64(ref IntPtr serverEntry, string serviceGUID);
@@ -161,8 +161,8 @@ namespace Com.Evritra.Fox.Common
                     fileName = "FoxToolEx86.dll";
                 }
 
-                var assemblyPath = System.Reflection.Assembly.LoadFile(AppDomain.CurrentDomain.BaseDirectory + fileName);
-                Type type = assemblyPath.GetType("Com.Evritra.Fox.BtRadioManager");
+                var assembly = Assembly.LoadFile(AppDomain.CurrentDomain.BaseDirectory + fileName);
+                Type type = assembly.GetType("Com.Evritra.Fox.BtRadioManager");
                 var obj = Activator.CreateInstance(type);
                 result = (bool)type.GetMethod("BluetoothEnableRadio").Invoke(obj, new object[] { isEnable });
 
@@ -220,37 +220,37 @@ namespace Com.Evritra.Fox.Common
             return FoxToolInterop.Send32(socketID, content, length);
         }
 
-        public static int Recv(IntPtr sockedID, byte[] buffer, int length)
+        public static int Recv(IntPtr socketID, byte[] buffer, int length)
         {
             if (!IsX86)
             {
-                return FoxToolInterop.Recv64(sockedID, buffer, length);
+                return FoxToolInterop.Recv64(socketID, buffer, length);
             }
             
-            return FoxToolInterop.Recv32(sockedID, buffer, length);
+            return FoxToolInterop.Recv32(socketID, buffer, length);
         }
 
         /// <summary>
-        /// sockedID is filled with the native socket handle on return.
+        /// socketID is filled with the native socket handle on return.
         /// </summary>
-        public static int Connect(ref IntPtr sockedID, string address, string serviceGUID)
+        public static int Connect(ref IntPtr socketID, string address, string serviceGUID)
         {
             if (!IsX86)
             {
-                return FoxToolInterop.Connect64(ref sockedID, address, serviceGUID);
+                return FoxToolInterop.Connect64(ref socketID, address, serviceGUID);
             }
             
-            return FoxToolInterop.Connect32(ref sockedID, address, serviceGUID);
+            return FoxToolInterop.Connect32(ref socketID, address, serviceGUID);
         }
 
-        public static int CloseSocket(ref IntPtr sockedID)
+        public static int CloseSocket(ref IntPtr socketID)
         {
             if (!IsX86)
             {
-                return FoxToolInterop.CloseSocket64(ref sockedID);
+                return FoxToolInterop.CloseSocket64(ref socketID);
             }
             
-            return FoxToolInterop.CloseSocket32(ref sockedID);
+            return FoxToolInterop.CloseSocket32(ref socketID);
         }
 
         /// <summary>

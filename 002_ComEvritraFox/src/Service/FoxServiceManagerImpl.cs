@@ -406,7 +406,7 @@ namespace Com.Evritra.Fox.Service
             List<FoxDevice> devices = new List<FoxDevice>();
             foreach (FoxDeviceImpl foxdevice in _btMac2Device.Values)
             {
-                devices.Add((FoxDevice)foxdevice);
+                devices.Add(foxdevice);
             }
             return devices;
         }
@@ -642,14 +642,14 @@ namespace Com.Evritra.Fox.Service
         /// </returns>
         public int postMessage(String peerBtMac, int featureId, int type, byte[] content)
         {
-            ICollection<FoxSocket> _sockets = new List<FoxSocket>();
+            ICollection<FoxSocket> sockets = new List<FoxSocket>();
 
             // A null MAC broadcasts to every mapped socket and returns NO_ERROR even when none are
             // mapped. A unicast to an unmapped MAC returns ERROR_DEVICE_NOT_CONNECT.
             if (peerBtMac == null)  //broadcast message to all Socket
             {
                 Logger.Instance.Info(TAG, "postMessage", "broadcast msg to all devices");
-                _sockets = _btMac2Socket.Values;
+                sockets = _btMac2Socket.Values;
             }
             else // which socket should be invoke
             {
@@ -657,7 +657,7 @@ namespace Com.Evritra.Fox.Service
                 FoxSocket foxSocket = null;
                 if (_btMac2Socket.TryGetValue(peerBtMac, out foxSocket) && foxSocket != null)
                 {
-                    _sockets.Add(foxSocket);
+                    sockets.Add(foxSocket);
                 }
                 else
                 {
@@ -666,7 +666,7 @@ namespace Com.Evritra.Fox.Service
                 }
             }
             //foreach Socket
-            foreach (FoxSocket foxSocket in _sockets)
+            foreach (FoxSocket foxSocket in sockets)
             {
                 // One Message per socket, so no instance is shared between socket queues.
                 Message msg = new Message(type, featureId, content);
@@ -810,10 +810,10 @@ namespace Com.Evritra.Fox.Service
             {
                 while (!threadState.shouldExit())
                 {
-                    Random _rand = new Random();
+                    Random random = new Random();
                     // Waits 4000 to 7999 ms, because Next's upper bound is exclusive. This wait is
                     // also how long a peer has to answer a heartbeat.
-                    Thread.Sleep(_rand.Next(4000, 8000));
+                    Thread.Sleep(random.Next(4000, 8000));
                     bool curState = FoxToolInterop.IsBthEnabled();
                     // btState starts false. If Bluetooth is on, the first pass reports true; if it
                     // stays off, nothing is reported.
