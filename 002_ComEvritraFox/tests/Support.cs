@@ -78,17 +78,17 @@ namespace FoxServiceSdk.Tests
 
         public void onStateChanged(FoxDevice sender, int connected)
         {
-            Add(0, connected, null);
+            Add(STATE, connected, null);
         }
 
         public void onMessage(FoxDevice sender, int type, byte[] msg)
         {
-            Add(-1, type, msg);
+            Add(MESSAGE, type, msg);
         }
 
         public void onDeviceEvent(FoxDevice sender, int eventType, object parameter)
         {
-            Add(-2, eventType, parameter);
+            Add(DEVICE_EVENT, eventType, parameter);
         }
 
         public const int STATE = 0;
